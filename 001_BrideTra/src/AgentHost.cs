@@ -411,11 +411,11 @@ namespace BrideTra
 
             switch (result.Outcome)
             {
-                case JobOutcome.Printed: SetActivity("Fiş basıldı.", Light.Green); break;
-                case JobOutcome.NotExecuted: Session.Disconnect(); SetActivity(result.Message, Light.Red);
+                case JobOutcome.Done: SetActivity("Fiş basıldı.", Light.Green); break;
+                case JobOutcome.Interrupted: Session.Disconnect(); SetActivity(result.Message, Light.Red);
                     Notify?.Invoke("Cihaz bağlantısı", result.Message, true); break;
                 default: SetActivity(result.Message, Light.Red);
-                    Notify?.Invoke(result.Outcome == JobOutcome.DeviceFaultAfterOpen ? "Cihazda yarım fiş" : "Fiş basılamadı",
+                    Notify?.Invoke(result.Outcome == JobOutcome.NeedsAttention ? "Cihazda yarım fiş" : "Fiş basılamadı",
                                    result.Message, true); break;
             }
 
@@ -452,7 +452,7 @@ namespace BrideTra
         {
             // NotExecuted results are never re-sent here, even if they were stored and not
             // acknowledged.
-            foreach (var r in Results.Unreported().Where(r => r.Outcome != JobOutcome.NotExecuted))
+            foreach (var r in Results.Unreported().Where(r => r.Outcome != JobOutcome.Interrupted))
                 Report(r, token);
         }
 
@@ -599,7 +599,7 @@ namespace BrideTra
             }
 
             // A negative ZNo means the tables are not read yet, so no Z comparison is made.
-            if (Session.Tables.ZNo >= 0 && Device.CurrentZ(out var z) == InposCodes.OK && z != Session.Tables.ZNo)
+            if (Session.Tables.ZNo >= 0 && Device.CurrentZ(out var z) == InposCodes.Ok && z != Session.Tables.ZNo)
                 Session.ReadInfo();     // Z closed on the device since we last looked
         }
 

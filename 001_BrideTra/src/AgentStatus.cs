@@ -4,7 +4,7 @@ namespace BrideTra
 {
     public sealed class AgentStatus
     {
-        public string RoxPos { get; set; } = string.Empty;
+        public string SelneNo { get; set; } = string.Empty;
         public string Device { get; set; } = string.Empty;
         public Light Light { get; set; }
         public string Activity { get; set; } = string.Empty;

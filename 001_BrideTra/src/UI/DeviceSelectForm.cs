@@ -29,7 +29,7 @@ namespace BrideTra.UI
             _message = Ui.Label(load ? "Cihazlar yükleniyor…" : string.Empty, color: Ui.Muted, width: 420);
             layout.Controls.Add(_message);
             layout.Controls.Add(Ui.Buttons(
-                Ui.Button("Seç", (s, e) => Choose(), accept: true),
+                Ui.Button("Seç", (s, e) => Choose(), primary: true),
                 Ui.Button("Kapat", (s, e) => Close())));
             Controls.Add(layout);
 

@@ -32,7 +32,7 @@ namespace BrideTra.UI
             _user = Ui.Text(host.Settings.Username, width: 360);
             layout.Controls.Add(_user);
             layout.Controls.Add(Ui.Label("Şifre"));
-            _password = Ui.Text(string.Empty, masked: true, width: 360);
+            _password = Ui.Text(string.Empty, password: true, width: 360);
             layout.Controls.Add(_password);
             _branchLabel = Ui.Label("Şube");
             // The branch list stays hidden until the server requests a branch choice.
@@ -43,7 +43,7 @@ namespace BrideTra.UI
             _message = Ui.Label(string.Empty, color: Color.FromArgb(190, 40, 40), width: 360);
             layout.Controls.Add(_message);
 
-            _ok = Ui.Button("Giriş yap", async (s, e) => await LoginAsync(), accept: true);
+            _ok = Ui.Button("Giriş yap", async (s, e) => await LoginAsync(), primary: true);
             layout.Controls.Add(Ui.Buttons(_ok, Ui.Button("Vazgeç", (s, e) => Close())));
             Controls.Add(layout);
             AcceptButton = _ok;

@@ -165,7 +165,7 @@ namespace BrideTra.UI
 
         private void OpenDevices()
         {
-            using (var form = new DeviceSelectForm(_host, secondStep: true)) form.ShowDialog(this);
+            using (var form = new DeviceSelectForm(_host, load: true)) form.ShowDialog(this);
             ShowStatus(_host.Status);
         }
 
@@ -311,7 +311,7 @@ namespace BrideTra.UI
                 Core.Fiscal.SaleState saleState;
                 // Sale totals are read only when the register reports an open sale; if that read
                 // fails, the plain state line is still returned.
-                if (ecr == Core.Fiscal.EcrState.SaleOpen && _host.Device.GetSale(out saleState, out totals, out rec) == 0)
+                if (ecr == Core.Fiscal.EcrState.Sale && _host.Device.GetSale(out saleState, out totals, out rec) == 0)
                 {
                     result += " Açık satış " + rec + ": " + totals + ".";
                 }
@@ -403,7 +403,7 @@ namespace BrideTra.UI
                 var fiscal = _host.Runner.Execute(job, System.Threading.CancellationToken.None);
                 // A test receipt that stops midway is left for the main loop to resume, and only a
                 // note is added here.
-                if (fiscal.Outcome == Core.Fiscal.JobOutcome.NeedsManual)
+                if (fiscal.Outcome == Core.Fiscal.JobOutcome.Interrupted)
                 {
                     fiscal.Notes.Add("Test fişi yarıda kaldı; ana döngü cihaza bağlanınca sürdürecek (sonuç SelneNo'a gönderilmez, günlükte görünür).");
                 }

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using BrideTra.Core.Common;
 
 namespace BrideTra.UI
 {

@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BrideTra.Core.Config;
-using BrideTra.Core.Common;
 
 namespace BrideTra.UI
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using BrideTra.Core.Common;
 
 namespace BrideTra.UI
 {
@@ -200,7 +199,7 @@ namespace BrideTra.UI
             };
         }
 
-        public static Label Label(string text, Font font = null, Color? color = null, int wrapWidth = 0)
+        public static Label Label(string text, Font font = null, Color? color = null, int width = 0)
         {
             var label = new Label
             {
@@ -210,11 +209,11 @@ namespace BrideTra.UI
                 ForeColor = color ?? Ink,
                 Margin = Px(0, 4, 8, 4)
             };
-            if (wrapWidth > 0)
+            if (width > 0)
             {
                 // A zero height leaves the height free while the width cap makes the auto-sized
                 // label wrap.
-                label.MaximumSize = new Size(Px(wrapWidth), 0);
+                label.MaximumSize = new Size(Px(width), 0);
             }
             return label;
         }

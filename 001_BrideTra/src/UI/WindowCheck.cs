@@ -53,7 +53,7 @@ namespace BrideTra.UI
                     var status = new AgentStatus
                     {
                         Light = Light.Red,
-                        ValsavanPos = "Bağlı — kasa1@magaza.example / Merkez Şube (uzun şube adı denemesi)",
+                        SelneNo = "Bağlı — kasa1@magaza.example / Merkez Şube (uzun şube adı denemesi)",
                         Device = "Bu bilgisayarda Microsoft Visual C++ 2010 x86 ve 2013 x86 çalışma zamanı eksik. "
                             + "'Gerekenleri kur' düğmesine basın (internet gerekir) ya da program klasöründeki gereksinimleri-kur.bat'ı çalıştırın.",
                         Activity = "Kart ödemesi (1.234,56 TL) — müşteri kartı cihaza okutsun…",

@@ -56,7 +56,8 @@ namespace BrideTra.Core.Fiscal
         InsertedCardCheck = 11,
         PaymentApplicationActive = 12,
         SaleWithCardPaymentCanceled = 13,
-        MealcardApplicationSelection = 14
+        MealcardApplicationSelection = 14,
+        PaperError = 15
     }
 
     /// <summary>

@@ -30,7 +30,7 @@ namespace BrideTra.Core.Fiscal
         /// <summary>
         /// Any type other than cash or card is shown as meal.
         /// </summary>
-        public string TypeName => Type == InposPaymentType.Cash ? "nakit" : Type == InposPaymentType.Card ? "kart" : "yemek";
+        public string TypeName => Type == InposPaymentType.Cash ? "nakit" : Type == InposPaymentType.CreditCard ? "kart" : "yemek";
         public string Label { get; set; } = string.Empty;
     }
 }

@@ -723,7 +723,7 @@ namespace BrideTra.Core.Fiscal
             run.Progress.PaymentSent = true;
             Save(run, StepPayment);
 
-            _host.Status(payment.Type == InposPaymentType.Card
+            _host.Status(payment.Type == InposPaymentType.CreditCard
                 ? "Kart ödemesi (" + JobPlanner.Money(payment.Amount) + ") — müşteri kartı cihaza okutsun…"
                 : (payment.Type == InposPaymentType.Cash ? "Nakit" : InposCodes.AcquirerName(payment.Acquirer))
                   + " ödemesi (" + JobPlanner.Money(payment.Amount) + ") gönderiliyor…");
@@ -848,7 +848,7 @@ namespace BrideTra.Core.Fiscal
         private JobResult PaymentFailed(Run run, int index)
         {
             PlannedPayment payment = run.Plan.Payments[index];
-            string what = (payment.Type == InposPaymentType.Card ? "Kart" : payment.Type == InposPaymentType.Cash ? "Nakit"
+            string what = (payment.Type == InposPaymentType.CreditCard ? "Kart" : payment.Type == InposPaymentType.Cash ? "Nakit"
                           : InposCodes.AcquirerName(payment.Acquirer)) + " ödemesi (" + JobPlanner.Money(payment.Amount) + ") alınamadı (reddedildi ya da cihazda vazgeçildi).";
 
             if (run.Totals.Card > 0 || run.Totals.Meal > 0)
