@@ -389,7 +389,9 @@ namespace InposExt.Net
             return code;
         }
 
-        Register Read() => File.Exists(_path) ? JsonConvert.DeserializeObject<Register>(File.ReadAllText(_path)) ?? new Register() : new Register();
+        static readonly JsonSerializerSettings Json = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace };
+
+        Register Read() => File.Exists(_path) ? JsonConvert.DeserializeObject<Register>(File.ReadAllText(_path), Json) ?? new Register() : new Register();
 
         void Write(Register r)
         {

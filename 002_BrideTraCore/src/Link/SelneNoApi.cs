@@ -19,13 +19,14 @@ namespace BrideTra.Core.Link
     public sealed class SelneNoApi : IDisposable
     {
         private readonly HttpClient _http;
+        private readonly string _client;
         private string _session;
 
         public SelneNoApi(string baseUrl, string client)
         {
             var root = (baseUrl ?? string.Empty).Trim();
             _http = new HttpClient { BaseAddress = new Uri(root.EndsWith("/", StringComparison.Ordinal) ? root : root + "/"), Timeout = TimeSpan.FromSeconds(30) };
-            _http.DefaultRequestHeaders.TryAddWithoutValidation("X-Client", client ?? string.Empty);
+            _client = client ?? string.Empty;
         }
 
         public bool HasSession => _session != null;
@@ -41,6 +42,7 @@ namespace BrideTra.Core.Link
                 ["username"] = (username ?? string.Empty).Trim(),
                 ["password"] = password,
                 ["branchId"] = string.IsNullOrEmpty(branchId) ? null : branchId,
+                ["client"] = _client,
             };
             var reply = await SendAsync(HttpMethod.Post, "auth/login", body, false, token).ConfigureAwait(false);
             var result = new LoginResult
