@@ -1,0 +1,175 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using BrideTra.Core.Config;
+using BrideTra.Core.Fiscal;
+using BrideTra.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BrideTra.Tests
+{
+    /// <summary>The program's own classes as Program joins them, against both stand-ins.</summary>
+    public class ProgramTests
+    {
+        static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
+
+        static int Main(params string[] args)
+            => (int)typeof(AgentHost).Assembly.GetType("BrideTra.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
+
+        static void ClearData()
+        {
+            foreach (var file in new[] { "acik-is.json", "sonuclar.json", "ayarlar.json" })
+                File.Delete(Path.Combine(AgentSettings.DataDirectory, file));
+        }
+
+        static bool Until(Func<bool> done, int seconds = 40)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.Elapsed.TotalSeconds < seconds) Thread.Sleep(200);
+            return done();
+        }
+
+        [Fact]
+        public void AgentSignsInPicksTheDevicePrintsTheJobAndAnswersItAgainFromTheStoredResult()
+        {
+            ClearData();
+            using (var register = new Register())
+            using (var cloud = new Cloud(register.Port))
+            {
+                var settings = new AgentSettings { ApiBaseUrl = cloud.Url, Username = "kasa1@magaza.example", PasswordProtected = Secrets.Protect("kasa1234") };
+                cloud.Drop(Jobs.Bread("ajan-1", "card"));
+                using (var host = new AgentHost(settings))
+                {
+                    host.Start();
+                    Assert.True(Until(() => cloud.Result("ajan-1") != null), host.Log.Tail(30));
+                    var result = JObject.Parse(cloud.Result("ajan-1"));
+                    Assert.Equal("basildi", (string)result["outcome"]);
+                    Assert.Equal(1, (int)result["fNo"]);
+                    Assert.Equal(Register.Serial, settings.DeviceSerial);
+                    Assert.False(host.Technician);
+
+                    // The server hands out the same job id again: it is answered, not printed twice.
+                    File.Delete(Path.Combine(cloud.Data, "results", "ajan-1.json"));
+                    cloud.Drop(Jobs.Bread("ajan-1", "card"));
+                    Assert.True(Until(() => cloud.Result("ajan-1") != null), host.Log.Tail(30));
+                    Assert.Contains("daha önce sonuçlandı", host.Log.Tail(50));
+                    Assert.Equal(1, (int)register.State["ReceiptCounter"]);
+
+                    host.SignOut();
+                    Assert.False(settings.HasLogin);
+                }
+            }
+        }
+
+        [Fact]
+        public void LoginThroughTheHostSavesTheUserAndItsBranch()
+        {
+            ClearData();
+            using (var cloud = new Cloud())
+            using (var host = new AgentHost(new AgentSettings { ApiBaseUrl = cloud.Url }))
+            {
+                Assert.True(host.LoginAsync("teknik@selneno.example", "teknik1234", null).Result.RequiresBranchSelection);
+                Assert.False(host.Settings.HasLogin);
+                host.LoginAsync(" teknik@selneno.example", "teknik1234", "kadikoy").Wait();
+                Assert.Equal("teknik@selneno.example", host.Settings.Username);
+                Assert.Equal("teknik1234", Secrets.Unprotect(host.Settings.PasswordProtected));
+                Assert.Equal("Kadıköy Şubesi", AgentSettings.Load().BranchName);
+                Assert.True(host.Technician);
+                Assert.Empty(host.DevicesAsync().Result);
+            }
+        }
+
+        [Fact]
+        public void LibraryCheckPassesWithTheStandInsAndNamesAMissingFile()
+        {
+            var dir = Paths.Temp();
+            Assert.Equal(0, Main("--kitaplik-denetimi", Path.Combine(dir, "ok.txt")));
+            Assert.StartsWith("SONUÇ: kurulum tamam", File.ReadAllLines(Path.Combine(dir, "ok.txt")).Last());
+            Assert.Contains("inposext.dll sürümü: stand-in 1.0", File.ReadAllText(Path.Combine(dir, "ok.txt")));
+
+            var qt = Path.Combine(Dir, "QtNetwork4.dll");
+            File.Move(qt, qt + ".yok");
+            try
+            {
+                Assert.Equal(1, Main("--kitaplik-denetimi", Path.Combine(dir, "eksik.txt")));
+                var report = File.ReadAllText(Path.Combine(dir, "eksik.txt"));
+                Assert.Contains("EKSİK: QtNetwork4.dll", report);
+                Assert.Contains("Program klasöründe eksik dosya: QtNetwork4.dll", report);
+                Assert.Contains("SONUÇ: SORUN VAR", report);
+            }
+            finally { File.Move(qt + ".yok", qt); }
+        }
+
+        [Fact]
+        public void RuntimeProbeLoadsThroughTheWindowsLoader()
+        {
+            var verdict = RuntimeProbe.Run();
+            Assert.True(verdict.Ok, verdict.Summary);
+            Assert.Contains("msvcr120.dll: yüklendi", verdict.Details);
+            Assert.Contains("inposext.dll: yüklendi", verdict.Details);
+        }
+
+        [Fact]
+        public void TrayShowsTheWindowOnFirstRunAndStaysHiddenAtSignIn()
+        {
+            ClearData();
+            using (var host = new AgentHost(new AgentSettings()))
+            {
+                var first = new TrayApp(host, startHidden: true);
+                Assert.True(first.Main.Visible);
+                first.Quit();
+            }
+            using (var host = new AgentHost(new AgentSettings { Username = "kasa1", PasswordProtected = "x", DeviceSerial = Register.Serial }))
+            {
+                var hidden = new TrayApp(host, startHidden: true);
+                Assert.False(hidden.Main.Visible);
+                Assert.Equal("BrideTra — başlıyor", hidden.TrayText);
+                hidden.Quit();
+            }
+        }
+
+        [Fact]
+        public void TechnicianScreenIsRefusedToOthersAndBuildsItsTabs()
+        {
+            using (var host = new AgentHost(new AgentSettings { Username = "kasa1@magaza.example", PasswordProtected = "x" }))
+            using (var tech = new TechForm(host))
+            {
+                Assert.False(host.Technician);
+                Assert.Equal(5, tech.TabCount);
+            }
+        }
+
+        [Fact]
+        public void WindowCheckWritesEveryWindowAtTheGivenScale()
+        {
+            var dir = Paths.Temp();
+            Main("--pencere-denemesi", dir, "1");
+            var report = File.ReadAllText(Path.Combine(dir, "rapor.txt"));
+            Assert.Contains("%100 ana-pencere:", report);
+            Assert.Contains("%100 teknik-5:", report);
+            Assert.DoesNotContain("HATA", report);
+            Assert.True(File.Exists(Path.Combine(dir, "cihaz-sec-100.png")));
+        }
+
+        [Fact]
+        public void TrayCheckWithAForcedScaleWritesItsReportAndCaptures()
+        {
+            var dir = Paths.Temp();
+            int code = Main("--olcek", "1,5", "--tepsi-denemesi", dir);
+            Assert.Equal(1.5f, Ui.Scale);
+            Ui.Scale = 1f;
+            var report = File.ReadAllLines(Path.Combine(dir, "rapor.txt"));
+            Assert.Contains(report, l => l.StartsWith("TAMAM  Başlangıç: pencere gizli"));
+            Assert.Contains(report, l => l.StartsWith("TAMAM  İkinci açılış sinyali gönderildi"));
+            Assert.Contains(report, l => l.StartsWith("TAMAM  3-ekran-disindan: ekranda"));
+            Assert.StartsWith("SONUÇ:", report.Last());
+            Assert.Equal(report.Last().StartsWith("SONUÇ: TAMAM") ? 0 : 1, code);
+            Assert.Equal(3, Directory.GetFiles(dir, "*.png").Length);
+        }
+    }
+}
