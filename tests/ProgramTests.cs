@@ -67,20 +67,20 @@ namespace BrideTra.Tests
         }
 
         [Fact]
-        public void LoginThroughTheHostSavesTheUserAndItsBranch()
+        public async System.Threading.Tasks.Task LoginThroughTheHostSavesTheUserAndItsBranch()
         {
             ClearData();
             using (var cloud = new Cloud())
             using (var host = new AgentHost(new AgentSettings { ApiBaseUrl = cloud.Url }))
             {
-                Assert.True(host.LoginAsync("teknik@selneno.example", "teknik1234", null).Result.RequiresBranchSelection);
+                Assert.True((await host.LoginAsync("teknik@selneno.example", "teknik1234", null)).RequiresBranchSelection);
                 Assert.False(host.Settings.HasLogin);
-                host.LoginAsync(" teknik@selneno.example", "teknik1234", "kadikoy").Wait();
+                await host.LoginAsync(" teknik@selneno.example", "teknik1234", "kadikoy");
                 Assert.Equal("teknik@selneno.example", host.Settings.Username);
                 Assert.Equal("teknik1234", Secrets.Unprotect(host.Settings.PasswordProtected));
                 Assert.Equal("Kadıköy Şubesi", AgentSettings.Load().BranchName);
                 Assert.True(host.Technician);
-                Assert.Empty(host.DevicesAsync().Result);
+                Assert.Empty(await host.DevicesAsync());
             }
         }
 
