@@ -145,6 +145,26 @@ namespace BrideTra.Tests
         }
 
         [Fact]
+        public void MainWindowOffersTheInstallerOnlyWhenARuntimeIsMissing()
+        {
+            using (var host = new AgentHost(new AgentSettings()))
+            using (var main = new MainForm(host, () => { }))
+            {
+                Control Install() => Find(main, "Gerekenleri kur");
+                main.Show();
+                Assert.False(Install().Visible);
+                host.PreviewRequirements(new BrideTra.Core.Util.RuntimeVerdict { NeedsVc2010 = true });
+                main.ShowStatus(host.Status);
+                Assert.True(Install().Visible);
+                Assert.True(File.Exists(Path.Combine(Dir, "gereksinimleri-kur.bat")));
+                main.AllowClose = true;
+            }
+        }
+
+        static Control Find(Control parent, string text)
+            => parent.Controls.Cast<Control>().Select(c => c.Text == text ? c : Find(c, text)).FirstOrDefault(c => c != null);
+
+        [Fact]
         public void WindowCheckWritesEveryWindowAtTheGivenScale()
         {
             var dir = Paths.Temp();

@@ -44,6 +44,8 @@ def safe(name):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"  # keeps the client's connection open between calls, as HttpClient expects
+
     def log_message(self, fmt, *args):
         pass
 
@@ -77,12 +79,12 @@ class Handler(BaseHTTPRequestHandler):
         path = self.path.split("?")[0].rstrip("/")
         routes = {("POST", "/api/auth/login"): self.login, ("GET", "/api/devices/wired"): self.devices,
                   ("POST", "/api/agent/poll"): self.poll, ("POST", "/api/agent/results"): self.results}
+        body = self.body() if method == "POST" else {}  # read whole, so the kept connection stays in step
         handler = routes.get((method, path))
         if handler is None:
             return self.reply(404, {"message": "Bulunamadı: " + path})
         if handler != self.login and self.session() is None:
             return self.reply(401, {"message": "Oturum geçersiz; yeniden giriş yapın."})
-        body = self.body() if method == "POST" else {}
         if body is None:
             return self.reply(400, {"message": "Gövde bir JSON nesnesi olmalı."})
         handler(body)
