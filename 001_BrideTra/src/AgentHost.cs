@@ -450,7 +450,7 @@ namespace BrideTra
         /// <summary>Post any stored result that was not acknowledged (network was down last time).</summary>
         private void FlushResults(CancellationToken token)
         {
-            // NotExecuted results are never re-sent here, even if they were stored and not
+            // Interrupted results are never re-sent here, even if they were stored and not
             // acknowledged.
             foreach (var r in Results.Unreported().Where(r => r.Outcome != JobOutcome.Interrupted))
                 Report(r, token);
