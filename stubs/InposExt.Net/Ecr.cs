@@ -146,9 +146,10 @@ namespace InposExt.Net
             Log($"Connect {listenIp}:{port} app {applicationNo} serial {serial}");
             try
             {
-                _listener = new TcpListener(IPAddress.Parse(listenIp), port);
+                var address = IPAddress.Parse(listenIp);
+                _listener = new TcpListener(address, port);
                 _listener.Start();
-                var to = IPAddress.Any.Equals(IPAddress.Parse(listenIp)) ? IPAddress.Loopback : IPAddress.Parse(listenIp);
+                var to = IPAddress.Any.Equals(address) ? IPAddress.Loopback : address;
                 _link = new TcpClient();
                 var pending = _listener.AcceptTcpClientAsync();
                 _link.Connect(to, port);
