@@ -57,7 +57,7 @@ namespace BrideTra.Core.Link
             if (!result.RequiresBranchSelection)
             {
                 _session = (string)reply["token"];
-                Technician = reply.Value<bool?>("technician") ?? false;
+                Technician = reply.Value<bool?>("technician");
             }
             return result;
         }
@@ -166,7 +166,7 @@ namespace BrideTra.Core.Link
                 }
                 catch (Exception ex) when (!token.IsCancellationRequested && (ex is HttpRequestException || ex is TaskCanceledException))
                 {
-                    throw new ApiException(0, "SelneNo'a ulaşılamıyor (" + (ex.InnerException ?? ex).Message + ").");
+                    throw new ApiException(0, "Bağlantı kurulamadı (" + (ex.InnerException ?? ex).Message + ").");
                 }
                 using (response)
                 {
