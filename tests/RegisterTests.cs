@@ -92,6 +92,14 @@ namespace BrideTra.Tests
                 Assert.Equal(JobOutcome.Done, cancel.Outcome);
                 Assert.Equal("Açık satış iptal edildi.", cancel.Message);
                 Assert.Equal(1, (int)register.State["Ecr"]);
+
+                // A card payment cannot go back by itself: the register waits for the card.
+                Assert.Equal(0, register.Device.StartSale(false));
+                Assert.Equal(0, register.Device.AddItem(new InposItem { Name = "Çay", UnitPrice = 500, Section = 1 }, out _));
+                Assert.Equal(0, register.Device.AddPayment(InposPaymentType.CreditCard, 200, 0));
+                var card = runner.CancelOpenSale("t2", CancellationToken.None);
+                Assert.Equal(JobOutcome.NeedsAttention, card.Outcome);
+                Assert.Contains("kart bekliyor", card.Message);
             }
         }
 

@@ -112,7 +112,7 @@ namespace InposExt.Net
     public sealed class Ecr : IDisposable
     {
         // Register modes and sale states, by the SDK's numbers.
-        const int Idle = 1, LoginMode = 4, InSale = 5, SaleWithInvoice = 6, MainMenu = 7;
+        const int Idle = 1, LoginMode = 4, InSale = 5, SaleWithInvoice = 6, MainMenu = 7, SaleWithCardPaymentCanceled = 13;
         const int WaitingForInput = 1, LimitReached = 7, UndefinedSection = 12, UndefinedVatRate = 13, InvalidAmount = 14;
 
         [DllImport("inposext.dll", EntryPoint = "inposext_version")]
@@ -296,9 +296,11 @@ namespace InposExt.Net
             return 0;
         }, r => CloseSale(r, TotalsOf(r.Sale)));
 
-        /// <summary>Cancels the open sale; what was paid goes back and the receipt closes with nothing paid.</summary>
+        /// <summary>Cancels the open sale. Unpaid or cash only, it closes with nothing paid; with a card or
+        /// meal-card payment it waits for the card to be read for the refund (done on the keypad).</summary>
         public int CancelSale(int timeoutMs) => Change(r => r.Ecr != InSale || r.Sale == null ? 6 : 0, r =>
         {
+            if (r.Sale.Payments.Any(p => p.Type != 1)) { r.Ecr = SaleWithCardPaymentCanceled; return; }
             r.Sale.Payments.Clear();
             CloseSale(r, TotalsOf(r.Sale));
         });

@@ -10,7 +10,8 @@ results (written as files). Its data is a folder:
   branches.json   {"id": {"name": "...", "devices": [{"serial", "name", "ip", "port",
                    "allowed", "message", "config": {RunnerOptions keys, "applicationNo"}}]}}
   jobs/*.json     a job each, for the register its "serial" names, until its result arrives
-  results/        the results received, <jobId>.json (the job then moves to jobs/done/)
+  results/        the results received, <jobId>.json (the job then moves to jobs/done/, unless it
+                  came back "yarim-kaldi": the program runs that job again)
   state/          the last state each register polled, <serial>.json
 
 Usage: server.py --port N --data FOLDER
@@ -123,7 +124,7 @@ class Handler(BaseHTTPRequestHandler):
         serial = str(body.get("serial") or "")
         device = next((d for d in self.branch_devices() if d["serial"] == serial), None)
         if device is None:
-            return self.reply(404, {"message": "Bu şubede " + serial + " sicilli kablolu cihaz yok."})
+            return self.reply(200, {"allowed": False, "message": "Bu şubede " + serial + " sicilli kablolu cihaz yok."})
         save("state", safe(serial) + ".json", body)
         job = None
         if device.get("allowed", True):
@@ -148,6 +149,8 @@ class Handler(BaseHTTPRequestHandler):
         if not job_id:
             return self.reply(400, {"message": "jobId yok."})
         save("results", safe(job_id) + ".json", body)
+        if body.get("outcome") == "yarim-kaldi":
+            return self.reply(200, {"ok": True})
         folder = os.path.join(DATA, "jobs")
         for name in sorted(os.listdir(folder)) if os.path.isdir(folder) else []:
             path = os.path.join(folder, name)

@@ -52,15 +52,11 @@ uint32_t GetWindowThreadProcessId(void *hwnd, uint32_t *pid)
     return 0;
 }
 
-void *SendMessageTimeoutW(void *hwnd, uint32_t msg, void *w, void *l, uint32_t flags, uint32_t timeout, void **result)
+void *SendMessageTimeout(void *hwnd, uint32_t msg, void *w, void *l, uint32_t flags, uint32_t timeout, void **result)
 {
     (void)hwnd; (void)msg; (void)w; (void)l; (void)flags; (void)timeout;
     if (result) *result = 0;
     return 0;
-}
-void *SendMessageTimeout(void *hwnd, uint32_t msg, void *w, void *l, uint32_t flags, uint32_t timeout, void **result)
-{
-    return SendMessageTimeoutW(hwnd, msg, w, l, flags, timeout, result);
 }
 
 /* XWindowAttributes as libX11 lays it out; only map_state is read. */
