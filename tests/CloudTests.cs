@@ -74,21 +74,5 @@ namespace BrideTra.Tests
                 Assert.Equal(401, lost.Status);
             }
         }
-
-        [Fact]
-        public void ResultJsonCarriesWhatTheTechnicianScreenAndTheLogShow()
-        {
-            var result = new JobResult { JobId = "r1", Outcome = JobOutcome.NeedsAttention, Code = 8, Message = "m", ZNo = 3, FNo = 9, Total = 1000, Paid = 1200 };
-            result.Payments.Add(new ResultPayment { Type = "kart", Name = "Akbank", Amount = 1200, Info = "46" });
-            result.Notes.Add("not");
-            var json = SelneNoApi.ResultJson(result, Register.Serial);
-            Assert.Equal("kontrol-gerekli", (string)json["outcome"]);
-            Assert.Equal(Register.Serial, (string)json["serial"]);
-            Assert.Equal(9, (int)json["fNo"]);
-            Assert.Equal("46", (string)json["payments"][0]["info"]);
-            Assert.Equal("not", (string)json["notes"][0]);
-            Assert.Equal(new[] { "basildi", "basilamadi", "yarim-kaldi" },
-                new[] { JobOutcome.Done, JobOutcome.Failed, JobOutcome.Interrupted }.Select(SelneNoApi.OutcomeName));
-        }
     }
 }

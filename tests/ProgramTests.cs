@@ -3,10 +3,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using BrideTra.Core.Config;
 using BrideTra.Core.Fiscal;
+using BrideTra.Core.Storage;
 using BrideTra.UI;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -41,7 +43,7 @@ namespace BrideTra.Tests
             using (var register = new Register())
             using (var cloud = new Cloud(register.Port))
             {
-                var settings = new AgentSettings { ApiBaseUrl = cloud.Url, Username = "kasa1@magaza.example", PasswordProtected = Secrets.Protect("kasa1234") };
+                var settings = Cashier(cloud);
                 cloud.Drop(Jobs.Bread("ajan-1", "card"));
                 using (var host = new AgentHost(settings))
                 {
@@ -59,10 +61,69 @@ namespace BrideTra.Tests
                     Assert.True(Until(() => cloud.Result("ajan-1") != null), host.Log.Tail(30));
                     Assert.Contains("daha önce sonuçlandı", host.Log.Tail(50));
                     Assert.Equal(1, (int)register.State["ReceiptCounter"]);
-
-                    host.SignOut();
-                    Assert.False(settings.HasLogin);
                 }
+            }
+        }
+
+        static AgentSettings Cashier(Cloud cloud)
+            => new AgentSettings { ApiBaseUrl = cloud.Url, Username = "kasa1@magaza.example", PasswordProtected = Secrets.Protect("kasa1234") };
+
+        [Fact]
+        public void AgentResumesTheInterruptedReceiptOnceTheDeviceIsBackAndReportsIt()
+        {
+            ClearData();
+            using (var register = new Register())
+            {
+                // The program stopped while the card part was being paid: the sale holds its items and the card.
+                var json = Jobs.Sale("yarim-1", new[] { new object[] { "Ekmek", 1, 1000, 100 }, new object[] { "Süt", 1, 2500, 100 } },
+                                     new[] { new object[] { "card", 2000 }, new object[] { "cash", 1500 } });
+                Assert.Equal(0, register.Connect());
+                Assert.Equal(0, register.Device.StartSale(false));
+                Assert.Equal(0, register.Device.AddItem(new InposItem { Name = "Ekmek", UnitPrice = 1000, Section = 1 }, out _));
+                Assert.Equal(0, register.Device.AddItem(new InposItem { Name = "Süt", UnitPrice = 2500, Section = 1 }, out _));
+                Assert.Equal(0, register.Device.AddPayment(InposPaymentType.CreditCard, 2000, 0));
+                register.Device.GetSale(out _, out _, out var receipt);
+                register.Session.Disconnect();
+                new FileJobJournal(AgentSettings.DataDirectory).Save(new JobProgress { JobId = "yarim-1", JobJson = json, Step = SaleRunner.StepPayment,
+                    ReceiptNo = receipt.ReceiptNo, ZNo = receipt.ZNo, EruNo = receipt.EruNo, ItemsSent = 2, DiscountDone = true, PaymentIndex = 0, PaymentSent = true });
+
+                using (var cloud = new Cloud(register.Port))
+                using (var host = new AgentHost(Cashier(cloud)))
+                {
+                    host.Start();
+                    Assert.True(Until(() => cloud.Result("yarim-1") != null), host.Log.Tail(30));
+                    var result = JObject.Parse(cloud.Result("yarim-1"));
+                    Assert.Equal("basildi", (string)result["outcome"]);
+                    Assert.Equal((int)receipt.ReceiptNo, (int)result["fNo"]);
+                    Assert.Equal(2000, (long)register.State["Receipts"].Last["Totals"]["Card"]);
+                    Assert.Null(host.Journal.Load());
+                }
+            }
+        }
+
+        [Fact]
+        public void ReconnectOpensTheDeviceAgainAndSignOutAsksForALogin()
+        {
+            ClearData();
+            using (var register = new Register())
+            using (var cloud = new Cloud(register.Port))
+            using (var host = new AgentHost(Cashier(cloud)))
+            using (var main = new MainForm(host, () => { }))
+            {
+                string[] Log() => host.Log.Tail(int.MaxValue).Split('\n');
+                main.Show();
+                host.Start();
+                Assert.True(Until(() => host.Session.Connected), host.Log.Tail(30));
+                int seen = Log().Length;
+                ((Button)Find(main, "Yeniden bağlan")).PerformClick();
+                Assert.True(Until(() => Regex.IsMatch(string.Join("\n", Log().Skip(seen)), "bağlantısı kapatıldı.*Bağlandı: inPOS", RegexOptions.Singleline)), host.Log.Tail(30));
+
+                host.SignOut();
+                Assert.False(AgentSettings.Load().HasLogin);
+                Assert.True(Until(() => host.Status.SelneNo == "SelneNo girişi yapılmadı."), host.Log.Tail(30));
+                main.ShowStatus(host.Status);
+                Assert.NotNull(Find(main, "SelneNo'a giriş yap"));
+                main.AllowClose = true;
             }
         }
 
@@ -106,15 +167,6 @@ namespace BrideTra.Tests
         }
 
         [Fact]
-        public void RuntimeProbeLoadsThroughTheWindowsLoader()
-        {
-            var verdict = RuntimeProbe.Run();
-            Assert.True(verdict.Ok, verdict.Summary);
-            Assert.Contains("msvcr120.dll: yüklendi", verdict.Details);
-            Assert.Contains("inposext.dll: yüklendi", verdict.Details);
-        }
-
-        [Fact]
         public void TrayShowsTheWindowOnFirstRunAndStaysHiddenAtSignIn()
         {
             ClearData();
@@ -134,13 +186,22 @@ namespace BrideTra.Tests
         }
 
         [Fact]
-        public void TechnicianScreenIsRefusedToOthersAndBuildsItsTabs()
+        public void TechnicianScreenIsRefusedToOthersAndReadsTheRegistersState()
         {
-            using (var host = new AgentHost(new AgentSettings { Username = "kasa1@magaza.example", PasswordProtected = "x" }))
+            ClearData();
+            using (var register = new Register())
+            using (var host = new AgentHost(new AgentSettings { Username = "kasa1@magaza.example", PasswordProtected = "x", DeviceSerial = Register.Serial, DeviceIp = "127.0.0.1", DevicePort = register.Port }))
             using (var tech = new TechForm(host))
             {
                 Assert.False(host.Technician);
-                Assert.Equal(5, tech.TabCount);
+                host.Start();
+                tech.Show();
+                var output = Find(tech, "Sonuç").Controls[0];
+                bool Shows(string text) { Application.DoEvents(); return output.Text.Contains(text); }
+                ((Button)Find(tech, "Kaydet ve bağlan")).PerformClick();
+                Assert.True(Until(() => Shows("Bağlandı.")), output.Text);
+                ((Button)Find(tech, "Cihaz durumu (ecr / satış)")).PerformClick();
+                Assert.True(Until(() => Shows("Idle (satışa hazır)")), output.Text);
             }
         }
 

@@ -104,28 +104,6 @@ namespace BrideTra.Tests
         }
 
         [Fact]
-        public void InterruptedReceiptIsResumedFromTheJournal()
-        {
-            using (var register = new Register())
-            {
-                Assert.Equal(0, register.Connect());
-                var json = Jobs.Sale("j5", new[] { new object[] { "Ekmek", 1, 1000, 100 }, new object[] { "Süt", 1, 2500, 100 } }, new[] { new object[] { "cash", 3500 } });
-                // The program stopped after the sale was opened and the first item sent.
-                Assert.Equal(0, register.Device.StartSale(false));
-                Assert.Equal(0, register.Device.AddItem(new InposItem { Name = "Ekmek", UnitPrice = 1000, Section = 1 }, out _));
-                register.Device.GetSale(out _, out _, out var receipt);
-                var progress = new JobProgress { JobId = "j5", JobJson = json, Step = SaleRunner.StepItems, ReceiptNo = receipt.ReceiptNo, ZNo = receipt.ZNo, EruNo = receipt.EruNo };
-                register.Journal.Save(progress);
-
-                var result = register.Runner().Resume(register.Journal.Load(), CancellationToken.None);
-                Assert.Equal(JobOutcome.Done, result.Outcome);
-                Assert.Equal((int)receipt.ReceiptNo, result.FNo);
-                Assert.Equal(3500, result.Total);
-                Assert.Null(register.Journal.Load());
-            }
-        }
-
-        [Fact]
         public void CancelPendingCancelsOnlyThisJobsUnpaidSale()
         {
             using (var register = new Register())
@@ -182,7 +160,7 @@ namespace BrideTra.Tests
         }
 
         [Fact]
-        public void UndefinedSectionAndSaleLimitCancelTheReceipt()
+        public void AnUndefinedSectionIsReplacedAndTheSaleLimitFailsTheReceipt()
         {
             using (var register = new Register(s => s["SaleLimit"] = 5000))
             {
