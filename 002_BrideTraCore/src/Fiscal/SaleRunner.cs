@@ -354,12 +354,11 @@ namespace BrideTra.Core.Fiscal
             uint z = 0;
             if (Ask(run, () => _device.CurrentZ(out z), "Z no") != 0) return;
             if (!_tables.IsEmpty && _tables.ZNo == z) return;
-            ReadTables(_device, _tables, _host.Log);
-            _tables.ZNo = z;
+            if (ReadTables(_device, _tables, _host.Log)) _tables.ZNo = z;
         }
 
-        /// <summary>Cihazın etkin kısımlarını, aracılarını ve satış limitini okur.</summary>
-        public static void ReadTables(IInposDevice device, DeviceTables tables, Action<string> log)
+        /// <summary>Cihazın etkin kısımlarını, aracılarını ve satış limitini okur; bağlantı koptuysa false döner.</summary>
+        public static bool ReadTables(IInposDevice device, DeviceTables tables, Action<string> log)
         {
             var sections = new List<SectionInfo>();
             for (int no = 1; no <= 8; no++)
@@ -368,7 +367,7 @@ namespace BrideTra.Core.Fiscal
                 if (code != 0)
                 {
                     log?.Invoke($"Kısım {no} okunamadı: {InposCodes.Describe(code)}");
-                    if (InposCodes.NeedsReconnect(code)) return;    // eksik tablonun üstüne yazma
+                    if (InposCodes.NeedsReconnect(code)) return false;    // eksik tablonun üstüne yazma
                     continue;
                 }
                 info.No = no;
@@ -389,6 +388,7 @@ namespace BrideTra.Core.Fiscal
             log?.Invoke($"Kısımlar: " + string.Join(", ", tables.Defined.Select(s =>
                                   $"{s.No} {s.Name} {DeviceTables.FormatRate(s.VatRate)}"))
                               + $"; aracılar: {string.Join(",", tables.Acquirers)}; satış limiti {tables.SaleLimit}.");
+            return true;
         }
 
         // ---------------------------------------------------------------------
