@@ -230,7 +230,7 @@ namespace BrideTra.Core.Fiscal
             if (line.Section >= 1 && line.Section <= 8)
             {
                 var asked = tables.Find(line.Section);
-                if (asked != null && asked.VatRate == line.TaxRate) return line.Section;
+                if (asked != null && tables.Defined.Contains(asked) && asked.VatRate == line.TaxRate) return line.Section;
 
                 // A section with no name and a 0 rate is treated as not defined, and is reported
                 // as such rather than as a VAT mismatch.
