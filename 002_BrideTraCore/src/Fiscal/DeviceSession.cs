@@ -138,7 +138,7 @@ namespace BrideTra.Core.Fiscal
             // Reconnect reuses the library's existing pairing; only if both it and a fresh state
             // read succeed is the session kept.
             code = Device.Reconnect(_connectTimeoutMs());
-            if (code == InposCodes.Ok && Device.GetState(stateTimeoutMs, out state, out _) == InposCodes.Ok)
+            if (code == InposCodes.Ok && (code = Device.GetState(stateTimeoutMs, out state, out _)) == InposCodes.Ok)
             {
                 return true;
             }
