@@ -20,6 +20,14 @@ namespace BrideTra
             }
         }
 
+        public static void Disable()
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(RunKey, true))
+            {
+                key?.DeleteValue(Name, false);
+            }
+        }
+
         public static bool IsEnabled()
         {
             using (var key = Registry.CurrentUser.OpenSubKey(RunKey))

@@ -485,9 +485,9 @@ namespace BrideTra.UI
                         _host.Reconnect();
                     }
                     settings.Save();
-                    // The auto-start box can only turn auto-start on; unticking it does not turn
-                    // it off.
+                    // The auto-start box writes the Run entry when ticked and removes it when unticked.
                     if (auto.Checked) AutoStart.Enable(Application.ExecutablePath);
+                    else AutoStart.Disable();
                     Write("Ayarlar kaydedildi. API adresi değiştiyse programı yeniden başlatın.");
                 }, primary: true),
                 Ui.Button("SelneNo oturumunu kapat", (_, __) => { _host.SignOut(); Write("Oturum kapatıldı; ana pencereden yeniden giriş yapılmalı."); })));
