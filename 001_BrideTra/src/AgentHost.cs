@@ -159,8 +159,11 @@ namespace BrideTra
             _loginInvalid = false;
 
             // The new client replaces the loop's client only after a full login; a login that
-            // needs a branch choice changes nothing.
+            // needs a branch choice changes nothing. The old client is disposed on the agent
+            // thread, which may still be using it.
+            var old = _api;
             _api = api;
+            if (old != null) _queue.Add(old.Dispose);
             Log.Write("SelneNo girişi: " + Settings.Username + " / " + Settings.BranchName + ".");
             Wake();
             return result;
@@ -240,7 +243,7 @@ namespace BrideTra
             while (!token.IsCancellationRequested)
             {
                 try { Step(token); }
-                catch (OperationCanceledException) { return; }
+                catch (OperationCanceledException) { break; }
                 catch (Exception ex)
                 {
                     Log.Write("Beklenmeyen hata: " + ex);
@@ -762,7 +765,7 @@ namespace BrideTra
 
         private void Drain()
         {
-            while (_queue.TryTake(out var work)) work();
+            while (_queue.TryTake(out var work)) work?.Invoke();
         }
 
         /// <summary>
@@ -783,7 +786,7 @@ namespace BrideTra
                 if (_queue.TryTake(out var work, Math.Min(wait, 1000), _stop.Token))
                 {
                     work?.Invoke();
-                    // A queued null ends the wait at once. Wake's empty action runs and the wait
+                    // A queued null (Wake) ends the wait at once; other actions run and the wait
                     // continues to its deadline.
                     if (work == null) return;
                 }
@@ -792,7 +795,7 @@ namespace BrideTra
 
         private void Wake()
         {
-            _queue.Add(() => { });
+            _queue.Add(null);
         }
 
         private SelneNoApi NewApi()
